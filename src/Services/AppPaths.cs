@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Web.Script.Serialization;
 
 namespace MasterCleaner.Services
 {
@@ -34,6 +35,23 @@ namespace MasterCleaner.Services
                 Directory.CreateDirectory(dir);
                 return dir;
             }
+        }
+
+        /// <summary>A JSON file of the app's, or a new one when it is missing or unreadable.</summary>
+        public static T ReadJson<T>(string path) where T : new()
+        {
+            try
+            {
+                if (File.Exists(path)) return new JavaScriptSerializer().Deserialize<T>(File.ReadAllText(path)) ?? new T();
+            }
+            catch (Exception ex) { Log("read " + Path.GetFileName(path) + ": " + ex.Message); }
+            return new T();
+        }
+
+        public static void WriteJson(string path, object value)
+        {
+            try { File.WriteAllText(path, new JavaScriptSerializer().Serialize(value)); }
+            catch (Exception ex) { Log("write " + Path.GetFileName(path) + ": " + ex.Message); }
         }
 
         public static void Log(string text)

@@ -1,0 +1,4 @@
+namespace MasterCleaner.Services
+{
+    public enum LicenseStatus { Trial, Licensed, Expired }
+}
