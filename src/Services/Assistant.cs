@@ -80,15 +80,14 @@ namespace MasterCleaner.Services
         /// <summary>Tells the running robot to read its prefs again.</summary>
         public static void NotifyChanged() { Signal(ReloadEvent); }
 
-        static bool Signal(string name)
+        static void Signal(string name)
         {
             try
             {
-                if (!EventWaitHandle.TryOpenExisting(name, out var ev)) return false;
-                using (ev) ev.Set();
-                return true;
+                if (EventWaitHandle.TryOpenExisting(name, out var ev))
+                    using (ev) ev.Set();
             }
-            catch (Exception ex) { AppPaths.Log("assistant signal: " + ex.Message); return false; }
+            catch (Exception ex) { AppPaths.Log("assistant signal: " + ex.Message); }
         }
 
         // ---- on and off ----
