@@ -178,10 +178,13 @@ namespace MasterCleaner.Views
             Task.Run(() => HealthAdvisor.CheckAll()).ContinueWith(t =>
             {
                 checking = false;
+                if (t.IsFaulted) AppPaths.Log("checkup: " + t.Exception.GetBaseException().Message);
                 List<Advice> found = t.Status == TaskStatus.RanToCompletion ? t.Result : new List<Advice>();
                 List<Advice> toTell = all ? found : HealthAdvisor.Due(prefs, found, DateTime.Now);
                 if (!all && toTell.Count > 0) { AssistantService.Save(prefs); prefsStamp = AssistantService.PrefsChangedAt; }
-                if (all && found.Count == 0)
+                if (all && t.IsFaulted)
+                    Enqueue(new AssistantMessage { Alert = true, Text = "পিসি পরীক্ষা করতে গিয়ে সমস্যা হয়েছে। একটু পরে আবার চেষ্টা করুন।" });
+                else if (all && found.Count == 0)
                 {
                     Robot.Wave();
                     Enqueue(new AssistantMessage { Text = "পুরো পিসি দেখলাম, কোনো সমস্যা পাইনি। আপনার পিসি ভালো আছে!", VoiceId = "checkup_ok" });
@@ -305,7 +308,7 @@ namespace MasterCleaner.Views
             Robot.Talk(TimeSpan.FromSeconds(Math.Min(6.0, 1 + m.Text.Length / 25.0)));
         }
 
-        void Action_Click(object sender, RoutedEventArgs e) { current?.OnButton?.Invoke(); bubbleTimer.Stop(); NextMessage(); }
+        void Action_Click(object sender, RoutedEventArgs e) { Action act = current?.OnButton; bubbleTimer.Stop(); current = null; act?.Invoke(); if (current == null) NextMessage(); }
         void CloseBubble_Click(object sender, RoutedEventArgs e) { bubbleTimer.Stop(); NextMessage(); }
 
         // ---- clicking the robot ----------------------------------------------------

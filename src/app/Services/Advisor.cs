@@ -252,13 +252,15 @@ namespace MasterCleaner.Services
             MEMORYSTATUSEX m = new MEMORYSTATUSEX();
             if (!GlobalMemoryStatusEx(m) || m.dwMemoryLoad < Rules.RamUsePct) return null;
 
-            var hog = Process.GetProcesses()
+            var procs = Process.GetProcesses();
+            var hog = procs
                 .GroupBy(p => p.ProcessName, StringComparer.OrdinalIgnoreCase)
                 .Select(g => new { Name = g.Key, Bytes = g.Sum(p => { try { return p.WorkingSet64; } catch { return 0L; } }), Sample = g.First() })
                 .OrderByDescending(x => x.Bytes).FirstOrDefault();
 
             var lowRam = m.ullTotalPhys < 7 * GB;
             var hogLine = hog == null ? "" : " সবচেয়ে বেশি নিচ্ছে " + AppName(hog.Sample) + " (" + Format.Bytes(hog.Bytes) + ")।";
+            foreach (var p in procs) p.Dispose();
             return new Advice
             {
                 Id = "ram", VoiceId = "ram_full",
