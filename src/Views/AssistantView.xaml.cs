@@ -47,9 +47,8 @@ namespace MasterCleaner.Views
 
             EyeCheck.IsChecked = prefs.EyeBreak;
             AdvisorCheck.IsChecked = prefs.Advisor;
-            foreach (int m in AppState.Settings.EyeBreakMinuteOptions)
+            foreach (int minutes in AppState.Settings.EyeBreakMinuteOptions)
             {
-                int minutes = m;
                 var rb = new RadioButton
                 {
                     Content = minutes + " min", GroupName = "eye", IsChecked = minutes == prefs.EyeBreakMinutes,
@@ -60,9 +59,8 @@ namespace MasterCleaner.Views
                 EyePanel.Children.Add(rb);
             }
 
-            foreach (int sec in AppState.Settings.BubbleSecondOptions ?? new int[0])
+            foreach (int seconds in AppState.Settings.BubbleSecondOptions ?? new int[0])
             {
-                int seconds = sec;
                 var rb = new RadioButton
                 {
                     Content = seconds + " sec", GroupName = "bubble", IsChecked = seconds == prefs.BubbleSeconds,

@@ -88,7 +88,7 @@ namespace MasterCleaner.Views
 
         private async void Off_Click(object sender, RoutedEventArgs e)
         {
-            await Task.Run((Action)AutoCleanService.TurnOff);
+            await Task.Run(AutoCleanService.TurnOff);
             ResultText.Text = "Auto clean বন্ধ করা হয়েছে।";
             ShowStatus();
         }

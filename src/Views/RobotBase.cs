@@ -22,7 +22,7 @@ namespace MasterCleaner.Views
         /// <summary>The figure for a design code; an unknown code gives the first design.</summary>
         public static RobotBase Create(string code)
         {
-            return code == "neon" ? new RobotNeon() : (RobotBase)new RobotHero();
+            return code == "neon" ? new RobotNeon() : new RobotHero();
         }
 
         public RobotMood Mood { get; private set; } = RobotMood.Idle;
