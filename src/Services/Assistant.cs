@@ -34,9 +34,9 @@ namespace MasterCleaner.Services
     /// and what it has to say when.</summary>
     public static class AssistantService
     {
-        const string TaskName = "LandaRex_MasterCleaner_Assistant";
-        const string ExitEvent = "LandaRex_MasterCleaner_Assistant_Exit";
-        const string ReloadEvent = "LandaRex_MasterCleaner_Assistant_Reload";
+        public const string TaskName = "LandaRex_MasterCleaner_Assistant";
+        public const string ExitEvent = "LandaRex_MasterCleaner_Assistant_Exit";
+        public const string ReloadEvent = "LandaRex_MasterCleaner_Assistant_Reload";
         /// <summary>How long after its time a reminder still comes, so a late start does not replay the day.</summary>
         static readonly TimeSpan DueWindow = TimeSpan.FromMinutes(5);
         const int TrialWarnDays = 3;

@@ -19,7 +19,7 @@ namespace MasterCleaner.Services
     /// <summary>The scheduled clean: a Windows task starts the exe with /autoclean every few hours.</summary>
     public static class AutoCleanService
     {
-        const string TaskName = "LandaRex_MasterCleaner_AutoClean";
+        public const string TaskName = "LandaRex_MasterCleaner_AutoClean";
 
         static string ConfigFile => Path.Combine(AppPaths.DataDir, "autoclean.json");
 

@@ -174,7 +174,7 @@ namespace MasterCleaner.Views
 
         private void ShowStatus()
         {
-            bool on = AssistantService.Load().Enabled && ScheduledTasks.Exists("LandaRex_MasterCleaner_Assistant");
+            bool on = AssistantService.Load().Enabled && ScheduledTasks.Exists(AssistantService.TaskName);
             StatusText.Text = on ? "ON" : "OFF";
             StatusPill.SetResourceReference(Border.BackgroundProperty, on ? "OkBrush" : "Text2Brush");
             OnButton.IsEnabled = !on;

@@ -97,7 +97,7 @@ namespace MasterCleaner.Views
         /// <summary>Instant messages from the main app - no waiting for the timer.</summary>
         void ListenForReload()
         {
-            var ev = new EventWaitHandle(false, EventResetMode.AutoReset, "LandaRex_MasterCleaner_Assistant_Reload");
+            var ev = new EventWaitHandle(false, EventResetMode.AutoReset, AssistantService.ReloadEvent);
             Task.Run(() => { while (ev.WaitOne()) Dispatcher.BeginInvoke(new Func<bool>(ReloadPrefs)); });
         }
 
@@ -116,7 +116,7 @@ namespace MasterCleaner.Views
         /// <summary>Lets the main app shut us down when user turns the assistant off.</summary>
         void ListenForExit()
         {
-            var ev = new EventWaitHandle(false, EventResetMode.AutoReset, "LandaRex_MasterCleaner_Assistant_Exit");
+            var ev = new EventWaitHandle(false, EventResetMode.AutoReset, AssistantService.ExitEvent);
             Task.Run(() => { ev.WaitOne(); Dispatcher.Invoke(Close); });
             Closed += (s, e) => { closed = true; timer.Stop(); life.Stop(); Application.Current.Shutdown(); };
         }

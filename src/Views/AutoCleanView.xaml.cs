@@ -53,7 +53,7 @@ namespace MasterCleaner.Views
         private void ShowStatus()
         {
             var cfg = AutoCleanService.Load();
-            bool on = cfg.Enabled && ScheduledTasks.Exists("LandaRex_MasterCleaner_AutoClean");
+            bool on = cfg.Enabled && ScheduledTasks.Exists(AutoCleanService.TaskName);
             StatusText.Text = on ? "ON · every " + cfg.Hours + (cfg.Hours == 1 ? " hour" : " hours") : "OFF";
             StatusPill.SetResourceReference(Border.BackgroundProperty, on ? "OkBrush" : "Text2Brush");
             OffButton.IsEnabled = on;
