@@ -86,12 +86,12 @@ namespace MasterCleaner.Views
 
                 var sway = new TranslateTransform();
                 var spin = new RotateTransform();
-                var tilt = new ScaleTransform(1, 0.3);     // flatten vertically so it reads as a streak
+                var flatten = new ScaleTransform(1, 0.3);  // flatten vertically so it reads as a streak
                 var place = new TranslateTransform(centerX, baseY);
                 var group = new TransformGroup();
                 group.Children.Add(sway);
                 group.Children.Add(spin);
-                group.Children.Add(tilt);
+                group.Children.Add(flatten);
                 group.Children.Add(place);
                 speck.RenderTransform = group;
 
